@@ -280,7 +280,7 @@ namespace Eltanex.AppKit
         {
             if (string.IsNullOrWhiteSpace(s) || s.Length > 100 || s == "." || s == ".." ||
                 s.EndsWith(".") || s.EndsWith(" ") || s.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 ||
-                System.Linq.Enumerable.Any(s, c => c < 32))
+                System.Linq.Enumerable.Any(s, c => c < 32 || "\"<>|:*?\\".IndexOf(c) >= 0))
                 throw new Exception("Ungültiger Ordnername: " + s);
             // Device names are rejected even with an extension ("AUX.txt"), and the COM/LPT check
             // includes superscript digits.
