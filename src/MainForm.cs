@@ -109,7 +109,7 @@ namespace Eltanex.AppKit
         }
 
         /// <summary>
-        /// The dark colours of the owner form in ExplorerFolderPicker.Test, with light text.
+        /// Centred and dark like the owner form in ExplorerFolderPicker.Test, with light text.
         /// </summary>
         internal static void Dark(Form form)
         {
