@@ -57,11 +57,12 @@ public class ProgramTests : IDisposable
             var listed = form.preview.Lines;
             form.create.PerformClick();
             var project = Path.Combine(root, "26-09-17_Film");
+            var tree = Tree(project);
             Assert.Equal("Angelegt: " + project, form.status.Text);
             Assert.Equal("26-09-17_Film", listed[0]);
             Assert.Equal(1, listed.Count(l => l.Trim() == "01_Briefing"));
-            Assert.Equal(listed.Skip(1).Select(l => l.Trim()).OrderBy(l => l, StringComparer.Ordinal), Tree(project));
-            Assert.Contains("02_Material/26-09-17", Tree(project));
+            Assert.Equal(listed.Skip(1).Select(l => l.Trim()).OrderBy(l => l, StringComparer.Ordinal), tree);
+            Assert.Contains("02_Material/26-09-17", tree);
         }
     }
 
